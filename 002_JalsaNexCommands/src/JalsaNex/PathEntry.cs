@@ -13,10 +13,10 @@ internal class PathListResponse(IReadOnlyList<PathEntry> entries) : Response(tru
     public IReadOnlyList<PathEntry> Entries { get; } = entries;
 }
 
-internal class PathInfoResponse(bool exists, PathEntry entry) : Response(true)
+internal class PathInfoResponse(bool exists, PathEntry? entry) : Response(true)
 {
     public bool Exists { get; } = exists;
-    public PathEntry Entry { get; } = entry;
+    public PathEntry? Entry { get; } = entry;
 }
 
 internal class FileHashResponse(string hash, long size) : Response(true)
