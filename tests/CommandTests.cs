@@ -179,7 +179,7 @@ public class CommandTests
     [Fact]
     public void LinkOutOfTheProjectFolderIsRefused()
     {
-        string outside = Directory.CreateTempSubdirectory("fenvivik-outside-").FullName;
+        string outside = NewFolder();
         File.WriteAllText(Path.Combine(outside, "secret.txt"), "secret");
         Directory.CreateSymbolicLink(InProject("link"), outside);
 

@@ -15,7 +15,7 @@ public class DownloadTests
     /// </summary>
     static DownloadTests()
     {
-        string folder = Directory.CreateTempSubdirectory("fenvivik-served-").FullName;
+        string folder = NewFolder();
         File.WriteAllText(Path.Combine(folder, "report.txt"), "served bytes");
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -16,16 +16,26 @@ namespace Fenvivik.Tests;
 
 internal static class TestEnvironment
 {
-    public static readonly RSA TestKey = RSA.Create(4096);
+    private static readonly RSA TestKey = RSA.Create(4096);
     public static readonly string TestPrivateKeyPem = TestKey.ExportPkcs8PrivateKeyPem();
     public static readonly string TestPublicKeyPem = TestKey.ExportSubjectPublicKeyInfoPem();
+
+    /// <summary>
+    /// Holds every folder the tests make; it is removed when the run ends.
+    /// </summary>
+    private static readonly string RunFolder = Directory.CreateTempSubdirectory("fenvivik-tests-").FullName;
 
     /// <summary>
     /// Keeps the tests away from the real user's configuration, once for the whole run.
     /// </summary>
     [ModuleInitializer]
-    internal static void UseTemporaryUserData() =>
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("fenvivik-data-").FullName);
+    internal static void UseTemporaryUserData()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", NewFolder());
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(RunFolder, recursive: true);
+    }
+
+    public static string NewFolder() => Directory.CreateDirectory(Path.Combine(RunFolder, Guid.NewGuid().ToString("N"))).FullName;
 
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<VelteLin.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
@@ -36,7 +46,7 @@ internal static class TestEnvironment
     /// </summary>
     public static string CreateProject(string? publicKeyPem = null)
     {
-        string folder = Directory.CreateTempSubdirectory("fenvivik-project-").FullName;
+        string folder = NewFolder();
         ConfigStore.Save(new AppConfig { BasePath = folder, PublicKeyPem = publicKeyPem ?? TestPublicKeyPem });
         return folder;
     }
@@ -74,7 +84,7 @@ internal static class TestEnvironment
         string path = Environment.GetEnvironmentVariable("PATH") ?? "";
         if (!path.StartsWith(stubs + Path.PathSeparator, StringComparison.Ordinal))
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
-        string log = Path.Combine(Directory.CreateTempSubdirectory("fenvivik-opener-").FullName, "opened.log");
+        string log = Path.Combine(NewFolder(), "opened.log");
         Environment.SetEnvironmentVariable("XDG_OPEN_LOG", log);
         return log;
     }
