@@ -105,11 +105,15 @@ public class CommandTests
     }
 
     [Fact]
-    public void FileExtractWritesEntriesAndReportsOneLeavingTheFolder()
+    public void FileExtractWritesEntriesAndReportsUnreadableOrLeavingOnes()
     {
         Directory.CreateDirectory(InProject("in"));
         using (ZipArchive zip = ZipFile.Open(InProject("in/archive.zip"), ZipArchiveMode.Create))
         {
+            using (var writer = new StreamWriter(zip.CreateEntry("odd.txt", CompressionLevel.NoCompression).Open()))
+                writer.Write("odd");
+            using (var writer = new StreamWriter(zip.CreateEntry("short.txt").Open()))
+                writer.Write("short");
             zip.CreateEntry("dir/");
             using (var writer = new StreamWriter(zip.CreateEntry("dir/a.txt").Open()))
                 writer.Write("abc");
@@ -117,9 +121,17 @@ public class CommandTests
                 writer.Write("evil");
         }
 
+        // The first entry's compression method becomes one that no reader knows, and the second
+        // declares one byte more than its data holds.
+        var bytes = File.ReadAllBytes(InProject("in/archive.zip"));
+        bytes[8] = bytes[bytes.AsSpan().IndexOf("PK\u0001\u0002"u8) + 10] = 99;
+        bytes[bytes.AsSpan().LastIndexOf("short.txt"u8) - 22]++;
+        File.WriteAllBytes(InProject("in/archive.zip"), bytes);
+
         var answer = Assert.IsType<ExtractResponse>(Execute("file-extract", """{"path":"in/archive.zip"}"""));
 
-        Assert.Equal(["../evil.txt"], answer.Errors);
+        Assert.Equal(["odd.txt", "short.txt", "../evil.txt"], answer.Errors);
+        Assert.False(File.Exists(InProject("in/short.txt")));
         Assert.Equal("abc", File.ReadAllText(InProject("in/dir/a.txt")));
         Assert.False(File.Exists(InProject("evil.txt")));
     }

@@ -80,6 +80,11 @@ internal class FileExtractCommand(string path, bool overwrite, long dt) : Comman
             {
                 errors.Add(entry.FullName);
             }
+            catch (InvalidDataException)
+            {
+                // A corrupt entry or one with an unsupported compression method.
+                errors.Add(entry.FullName);
+            }
         }
 
         return new ExtractResponse(errors);
@@ -87,12 +92,10 @@ internal class FileExtractCommand(string path, bool overwrite, long dt) : Comman
 
     private static void ExtractFile(ZipArchiveEntry entry, string destination, bool overwrite)
     {
-        // Without overwrite the entry is written straight to the destination with CreateNew,
-        // failing if a file appeared; with overwrite a temporary file replaces it only once
-        // complete.
-        var temporaryPath = overwrite
-            ? Path.Combine(Path.GetDirectoryName(destination)!, $".fenvivik-extract-{Guid.NewGuid():N}.tmp")
-            : destination;
+        // The entry is written to a temporary file that takes the destination's place only once
+        // complete; without overwrite the move fails if a file appeared.
+        var temporaryPath =
+            Path.Combine(Path.GetDirectoryName(destination)!, $".fenvivik-extract-{Guid.NewGuid():N}.tmp");
         try
         {
             using var source = entry.Open();
@@ -100,16 +103,17 @@ internal class FileExtractCommand(string path, bool overwrite, long dt) : Comman
                        temporaryPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 source.CopyTo(target);
+                // Damaged data can decode to fewer bytes than the archive declares.
+                if (target.Length != entry.Length)
+                    throw new InvalidDataException();
                 target.Flush(true);
             }
-            if (overwrite)
-                File.Move(temporaryPath, destination, true);
+            File.Move(temporaryPath, destination, overwrite);
         }
         finally
         {
             // After a successful move the temporary file is gone and the delete does nothing.
-            if (overwrite)
-                File.Delete(temporaryPath);
+            File.Delete(temporaryPath);
         }
     }
 
