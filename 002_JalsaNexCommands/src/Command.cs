@@ -10,14 +10,14 @@ internal abstract class Command
 
     protected Command(long dt)
     {
-        Dt = dt;
+        Timestamp = dt;
         // dt is Unix seconds; values outside the DateTimeOffset range throw
         // ArgumentOutOfRangeException here.
-        DtObj = DateTimeOffset.FromUnixTimeSeconds(Dt).UtcDateTime;
+        TimestampUtc = DateTimeOffset.FromUnixTimeSeconds(Timestamp).UtcDateTime;
     }
 
-    public long Dt { get; }
-    public DateTime DtObj { get; }
+    public long Timestamp { get; }
+    public DateTime TimestampUtc { get; }
 
     public static Command ToCommand(string commandName, string argumentJson, long timestamp, string? resolvedUrl = null)
     {

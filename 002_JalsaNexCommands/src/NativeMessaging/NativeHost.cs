@@ -110,8 +110,8 @@ internal static class NativeHost
             body.Value<long>("dt"),
             body.Value<string>("url"));
         DateTime now = DateTime.UtcNow;
-        if ((now - command.DtObj).Duration() > MaximumClockSkew)
-            throw new InvalidDataException(LocalizedText.TimestampOutsideRange(command.Dt, command.DtObj, now));
+        if ((now - command.TimestampUtc).Duration() > MaximumClockSkew)
+            throw new InvalidDataException(LocalizedText.TimestampOutsideRange(command.Timestamp, command.TimestampUtc, now));
         if (!acceptedSignatures.Add(Convert.ToBase64String(signature)))
             throw new InvalidOperationException(LocalizedText.ReplayedRequest);
 
