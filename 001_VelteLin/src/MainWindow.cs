@@ -38,8 +38,7 @@ public sealed partial class MainWindow : Window
 
         try
         {
-            var config = ConfigStore.Load();
-            BasePathField.Text = config.BasePath;
+            BasePathField.Text = ConfigStore.Load().BasePath;
         }
         catch (Exception ex)
         {

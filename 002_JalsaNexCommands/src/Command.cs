@@ -45,7 +45,7 @@ internal abstract class Command
             data["url"] = resolvedUrl;
         }
 
-        Command command = commandName switch
+        return commandName switch
         {
             "ping" => Deserialize<PingCommand>(data, "cmd", "dt"),
             "file-copy" => Deserialize<FileCopyCommand>(data, "cmd", "source", "target", "overwrite", "dt"),
@@ -64,8 +64,6 @@ internal abstract class Command
             "file-hash" => Deserialize<FileHashCommand>(data, "cmd", "path", "dt"),
             _ => throw new Exception(LocalizedText.UnknownCommand(commandName))
         };
-
-        return command;
     }
 
     private static T Deserialize<T>(
@@ -97,8 +95,7 @@ internal abstract class Command
 
         // Binding goes through the primary constructor, so JSON names must match its parameter
         // names; "cmd" has no parameter and only passes the allow-list.
-        var command = value.ToObject<T>();
-        return command ?? throw new JsonException(LocalizedText.InvalidNativeFrame);
+        return value.ToObject<T>() ?? throw new JsonException(LocalizedText.InvalidNativeFrame);
     }
 
     private static string RequireString(JObject value, string name) =>

@@ -81,8 +81,7 @@ class PathCopyCommand : Command
         foreach (string sourcePath in files)
         {
             string targetPath = Path.Combine(destination, Path.GetRelativePath(resolvedSource, sourcePath));
-            string targetDirectory = Path.GetDirectoryName(targetPath)!;
-            Directory.CreateDirectory(targetDirectory);
+            Directory.CreateDirectory(Path.GetDirectoryName(targetPath)!);
             File.Copy(sourcePath, targetPath, overwrite);
         }
     }
