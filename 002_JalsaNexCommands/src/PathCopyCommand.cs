@@ -40,12 +40,7 @@ class PathCopyCommand : Command
         // GetRelativePath gives "." for the same folder, and ".." or "..\x" for an outside target.
         // It gives a rooted path for another drive. Anything else means the target lies inside the
         // source, e.g. src and src\sub give "sub", which would copy into itself.
-        string relativeTargetPath = Path.GetRelativePath(resolvedSource, destination);
-        bool insideSource = relativeTargetPath == "."
-            || (!Path.IsPathRooted(relativeTargetPath)
-                && relativeTargetPath != ".."
-                && !relativeTargetPath.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal));
-        if (insideSource)
+        if (PathGuard.IsInside(destination, resolvedSource))
         {
             throw new IOException(FenvivikConfiguration.LocalizedText.CopyDestinationInsideSource);
         }

@@ -179,7 +179,7 @@ internal static class PathGuard
         return true;
     }
 
-    private static bool IsInside(string fullPath, string fullBasePath)
+    internal static bool IsInside(string fullPath, string fullBasePath)
     {
         string relativePath = Path.GetRelativePath(fullBasePath, fullPath);
         return relativePath == "."

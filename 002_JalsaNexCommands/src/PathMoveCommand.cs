@@ -27,12 +27,7 @@ class PathMoveCommand : Command
         }
 
         // Same containment test as in PathCopyCommand.
-        string relativeTargetPath = Path.GetRelativePath(safeSource, safeTarget);
-        bool insideSource = relativeTargetPath == "."
-            || (!Path.IsPathRooted(relativeTargetPath)
-                && relativeTargetPath != ".."
-                && !relativeTargetPath.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal));
-        if (insideSource)
+        if (PathGuard.IsInside(safeTarget, safeSource))
         {
             throw new IOException(FenvivikConfiguration.LocalizedText.CopyDestinationInsideSource);
         }
